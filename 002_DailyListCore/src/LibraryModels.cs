@@ -185,8 +185,7 @@ public static class LibraryMerge
         Dictionary<string, List<TaskItem>> remote)
     {
         var merged = new Dictionary<string, List<TaskItem>>();
-        // Baseline keys are included so keys deleted on both sides are visited; they then hit the
-        // first branch with remoteRows null.
+        // Baseline keys are included so keys deleted on both sides are visited; they stay deleted.
         var keys = local.Keys.Union(remote.Keys).Union(baseline?.Keys ?? Enumerable.Empty<string>());
         foreach (var key in keys)
         {
@@ -196,6 +195,7 @@ public static class LibraryMerge
             baseline?.TryGetValue(key, out baselineRows);
             if (hasLocal && !hasRemote && baselineRows is not null && TasksEqual(baselineRows, localRows)) continue;
             if (hasRemote && !hasLocal && baselineRows is not null && TasksEqual(baselineRows, remoteRows)) continue;
+            if (!hasLocal && !hasRemote) continue;
             if (!hasLocal) merged[key] = remoteRows!.Select(CloneTask).ToList();
             else if (!hasRemote) merged[key] = localRows!.Select(CloneTask).ToList();
             else merged[key] = MergeTasks(baselineRows ?? new(), localRows, remoteRows);
