@@ -22,11 +22,15 @@ public static class TestApp
 
 internal static class UI
 {
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
     /// <summary>Points HOME at a new folder, optionally with a library.json, and returns the program's data folder there.</summary>
     public static string NewHome(string? libraryJson = null)
     {
         var home = Directory.CreateTempSubdirectory("dailylist-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
+        setenv("HOME", home, 1); // the credential stand-in reads the native environment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         var data = Path.Combine(home, ".local", "share", "PriteVel", "DailyList", "Data");
         Directory.CreateDirectory(data);
