@@ -91,6 +91,31 @@ internal static class UI
         return window.OwnedWindows.OfType<T>().Last();
     }
 
+    /// <summary>Runs the dispatcher, timers included, until the condition holds or the time is up.</summary>
+    public static bool Wait(Func<bool> condition, double seconds)
+    {
+        using var done = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        var check = new DispatcherTimer(TimeSpan.FromMilliseconds(20), DispatcherPriority.Background, (_, _) =>
+        {
+            if (condition()) done.Cancel();
+        });
+        check.Start();
+        Dispatcher.UIThread.MainLoop(done.Token);
+        check.Stop();
+        return condition();
+    }
+
+    public static void DoubleClick(this Window window, Visual visual)
+    {
+        var point = window.Center(visual);
+        for (var i = 0; i < 2; i++)
+        {
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
     public static string Library(string tasks) => $"{{\"library\":{{\"lists\":{{\"0\":[{tasks}]}},\"savedLists\":{{}},\"scheduled\":[]}}}}";
 
     public static string Task(string text, bool completed = false, int? days = null)
