@@ -81,7 +81,7 @@ internal static class UI
     public static void Type(this Window window, string text, bool enter = true)
     {
         window.KeyTextInput(text);
-        if (enter) window.KeyPress(Key.Enter, RawInputModifiers.None);
+        if (enter) window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -108,6 +108,9 @@ internal static class UI
     public static void DoubleClick(this Window window, Visual visual)
     {
         var point = window.Center(visual);
+        // A click elsewhere first, so that no earlier click (of another headless window) counts.
+        window.MouseDown(new Point(2, window.Bounds.Height - 2), MouseButton.Left);
+        window.MouseUp(new Point(2, window.Bounds.Height - 2), MouseButton.Left);
         for (var i = 0; i < 2; i++)
         {
             window.MouseDown(point, MouseButton.Left);

@@ -108,13 +108,13 @@ public class WindowTests
             + $"\"scheduled\":[{{\"listIndex\":1,\"text\":\"again\",\"recurrenceDays\":2,\"dueDate\":{due}}}]}}}}", out var data);
         window.ClickButton("→");
         Assert.Equal(("List 2", "again"), (window.Title(), string.Join(",", window.Rows())));
-        window.KeyPress(Key.Left, RawInputModifiers.Alt);
+        window.KeyPress(Key.Left, RawInputModifiers.Alt, PhysicalKey.ArrowLeft, null);
         Assert.Equal(("List 1", "first"), (window.Title(), string.Join(",", window.Rows())));
         window.ClickMenu("_Previous List (Alt+Left)");
         Assert.Equal(("List -1", "minus"), (window.Title(), string.Join(",", window.Rows())));
         window.ClickButton("←");
         Assert.Equal("List -2", window.Title());
-        window.KeyPress(Key.Right, RawInputModifiers.Alt);
+        window.KeyPress(Key.Right, RawInputModifiers.Alt, PhysicalKey.ArrowRight, null);
         window.ClickMenu("_Next List (Alt+Right)");
         Assert.Equal("List 1", window.Title());
         var stored = UI.Stored(data).Library;
