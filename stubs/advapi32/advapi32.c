@@ -74,21 +74,16 @@ static Record *load(size_t *count)
     Record *records = NULL;
     FILE *file = fopen(path, "rb");
     if (!file) return NULL;
-    Record record;
+    Record record = { 0 };
     while (fread(&record, sizeof(uint32_t), 4, file) == 4) {
-        Record *grown = realloc(records, (*count + 1) * sizeof(Record));
-        if (!grown) break;
+        int ok = read_part(file, (void **)&record.target, record.target_length * sizeof(wchar16))
+            && read_part(file, (void **)&record.user, record.user_length * sizeof(wchar16))
+            && read_part(file, (void **)&record.blob, record.blob_size);
+        Record *grown = ok ? realloc(records, (*count + 1) * sizeof(Record)) : NULL;
+        if (!grown) { free(record.target); free(record.user); free(record.blob); break; }
         records = grown;
-        memset(&records[*count], 0, sizeof(Record));
-        records[*count].type = record.type;
-        records[*count].target_length = record.target_length;
-        records[*count].user_length = record.user_length;
-        records[*count].blob_size = record.blob_size;
-        int ok = read_part(file, (void **)&records[*count].target, record.target_length * sizeof(wchar16))
-            && read_part(file, (void **)&records[*count].user, record.user_length * sizeof(wchar16))
-            && read_part(file, (void **)&records[*count].blob, record.blob_size);
-        (*count)++;
-        if (!ok) { (*count)--; free(records[*count].target); free(records[*count].user); free(records[*count].blob); break; }
+        records[(*count)++] = record;
+        memset(&record, 0, sizeof record);
     }
     fclose(file);
     return records;
