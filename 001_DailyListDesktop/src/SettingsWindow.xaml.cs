@@ -214,8 +214,8 @@ public sealed partial class SettingsWindow : Window
         try
         {
             // The sync service receives the persist callback so it can save state during the sync,
-            // not only once it ends.
-            var result = await new LibrarySyncService().SyncAsync(_state, session, _persist);
+            // not only once it ends. It calls it off the UI thread, so it is run on the UI thread.
+            var result = await new LibrarySyncService().SyncAsync(_state, session, state => Avalonia.Threading.Dispatcher.UIThread.Invoke(() => _persist(state)));
             SyncStatus.Text = result.Message;
         }
         catch (System.Exception ex) when (ex is System.InvalidOperationException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException or System.IO.IOException)
