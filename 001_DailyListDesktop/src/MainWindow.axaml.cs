@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
             LoadCurrentList();
             if (manual) ActionStatus.Text = result.Message;
         }
-        catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException or IOException)
+        catch (Exception error) when (error is InvalidOperationException or HttpRequestException or TaskCanceledException or IOException or System.Text.Json.JsonException)
         {
             // Only manual syncs show errors; failures on the timer are silent. Exceptions of other
             // types are not caught here.

@@ -76,7 +76,7 @@ public sealed partial class SettingsWindow : Window
             AccountStatus.Text = $"Signed in to account {session.AccountId}.";
             SyncStatus.Text = "Signed in. Initial document synchronization is being implemented safely before it is enabled.";
         }
-        catch (System.Exception ex) when (ex is System.ArgumentException or System.InvalidOperationException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException)
+        catch (System.Exception ex) when (ex is System.ArgumentException or System.InvalidOperationException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException or System.Text.Json.JsonException)
         {
             AccountStatus.Text = ex is System.Threading.Tasks.TaskCanceledException ? "Sign-in timed out. Check your connection and try again." : ex.Message;
         }
@@ -218,7 +218,7 @@ public sealed partial class SettingsWindow : Window
             var result = await new LibrarySyncService().SyncAsync(_state, session, state => Avalonia.Threading.Dispatcher.UIThread.Invoke(() => _persist(state)));
             SyncStatus.Text = result.Message;
         }
-        catch (System.Exception ex) when (ex is System.InvalidOperationException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException or System.IO.IOException)
+        catch (System.Exception ex) when (ex is System.InvalidOperationException or System.Net.Http.HttpRequestException or System.Threading.Tasks.TaskCanceledException or System.IO.IOException or System.Text.Json.JsonException)
         {
             SyncStatus.Text = ex is System.Threading.Tasks.TaskCanceledException ? "Sync timed out. Your local changes remain safely queued." : ex.Message;
         }
